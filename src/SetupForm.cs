@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -93,7 +94,7 @@ internal class SetupForm : Form
         var a = Assembly.GetExecutingAssembly();
         // Resource names carry a namespace prefix, so the match is by suffix. The first match
         // wins, and a name with no match throws.
-        return a.GetManifestResourceStream(System.Linq.Enumerable.First(a.GetManifestResourceNames(), x => x.EndsWith(n)));
+        return a.GetManifestResourceStream(a.GetManifestResourceNames().First(x => x.EndsWith(n)));
     }
 
     // ---------------- بحث تلقائي ----------------
@@ -130,7 +131,7 @@ internal class SetupForm : Form
         }
         // Duplicates are dropped case-insensitively, as Windows paths ignore case. The first
         // folder holding the marker wins, in the order added above.
-        foreach (string st in System.Linq.Enumerable.Distinct(found, StringComparer.OrdinalIgnoreCase))
+        foreach (string st in found.Distinct(StringComparer.OrdinalIgnoreCase))
             foreach (string g in new[] { Path.Combine(st, @"steamapps\common\Homeless"), Path.Combine(st, GameFolder) })
                 if (File.Exists(Path.Combine(g, Marker))) { path.Text = g; Log("تم العثور على اللعبة: " + g, Color.LightGreen); Check(); return; }
         Log("لم أجد اللعبة تلقائياً. اضغط \"استعراض\" واختر مجلدها.", Color.Orange);
